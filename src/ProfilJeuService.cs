@@ -388,7 +388,7 @@ public static class ProfilJeuService
     }
 
     /// <summary>La touche que la disposition attribue deja a cette action, ou <c>null</c> si rien.</summary>
-    private static string? ToucheDuPilote(string corps, string carte, string action)
+    internal static string? ToucheDuPilote(string corps, string carte, string action)
     {
         var bloc = Bloc(corps, carte);
         if (bloc == null) return null;
