@@ -79,28 +79,43 @@ public static class SynchroTouchesService
         foreach (var fichier in Directory.GetFiles(dossierProfils, "*.vap"))
         {
             var profil = ChargerProfil(fichier);
-            var modifiees = 0;
-            if (profil != null && remplacements.Count > 0)
-            {
-                foreach (var commande in profil.Root!.Elements("Commands").Elements("Command"))
-                {
-                    var changee = false;
-                    foreach (var action in commande.Elements("ActionSequence").Elements("CommandAction"))
-                    {
-                        var touches = action.Element("KeyCodes");
-                        if (touches == null || !ActionsClavier.Contains((string?)action.Element("ActionType"))) continue;
-                        var codes = touches.Elements("unsignedShort").Select(e => (ushort)(int)e).ToList();
-                        if (!remplacements.TryGetValue(Cle(codes), out var nouveaux)) continue;
-                        touches.ReplaceNodes(nouveaux.Select(c => new XElement("unsignedShort", c)));
-                        changee = true;
-                    }
-                    if (changee) modifiees++;
-                }
-                if (modifiees > 0) EnregistrerProfil(profil, fichier);
-            }
-            resultats[fichier] = new ResultatProfil(modifiees);
+            resultats[fichier] = new ResultatProfil(profil == null || remplacements.Count == 0 ? 0 : SynchroniserProfil(profil, fichier, remplacements));
         }
         return resultats;
+    }
+
+    /// <summary>
+    /// Une passe sur les actions clavier du profil : chacune est cherchée par les codes qu'elle avait
+    /// en entrée. Renvoie le nombre de commandes changées ; le profil n'est réécrit que s'il y en a.
+    /// </summary>
+    private static int SynchroniserProfil(XDocument profil, string fichier, Dictionary<string, List<ushort>> remplacements)
+    {
+        try
+        {
+            var modifiees = 0;
+            foreach (var commande in profil.Root!.Elements("Commands").Elements("Command"))
+            {
+                var changee = false;
+                foreach (var action in commande.Elements("ActionSequence").Elements("CommandAction"))
+                {
+                    var touches = action.Element("KeyCodes");
+                    if (touches == null || !ActionsClavier.Contains((string?)action.Element("ActionType"))) continue;
+                    var codes = touches.Elements("unsignedShort").Select(e => (ushort)(int)e).ToList();
+                    if (!remplacements.TryGetValue(Cle(codes), out var nouveaux)) continue;
+                    touches.ReplaceNodes(nouveaux.Select(c => new XElement("unsignedShort", c)));
+                    changee = true;
+                }
+                if (changee) modifiees++;
+            }
+            if (modifiees > 0) EnregistrerProfil(profil, fichier);
+            return modifiees;
+        }
+        catch (Exception ex)
+        {
+            // un profil qui résiste est laissé tel quel, les autres continuent
+            JournalService.Ecrire($"Profil {Path.GetFileName(fichier)} : non synchronisé — {ex.Message}");
+            return 0;
+        }
     }
 
     /// <summary>
