@@ -13,9 +13,6 @@ namespace BraroNo;
 /// </summary>
 public static class Program
 {
-    private static readonly string[] Bots = ["JEANBOT", "SYNTHIA", "VIRGIL"];
-    private static readonly string[] Paliers = ["PREMIUM", "STANDARD", "LITE", "DEMO"];
-
     public static async Task<int> Main(string[] args)
     {
         JournalService.OuvrirSession();
@@ -116,9 +113,9 @@ public static class Program
         // 7. L'identifiant Discord, pour le copilote.
         Console.WriteLine("Connecté : identifiant Discord écrit dans " + DiscordAuthService.EcrireIdentifiantLocal(va.Chemin, auth.DiscordId));
 
-        // 8. Les droits : pour chaque copilote, le palier le plus haut accordé.
-        var droits = Bots
-            .Select(bot => (Bot: bot, Palier: Paliers.FirstOrDefault(p => DiscordAuthService.ADroitAuPalier(auth.ListeBrute, bot, p))))
+        // 8. Les droits : pour chaque copilote (ses dossiers de sons), le palier le plus haut accordé.
+        var droits = SonsInstallesService.Bots
+            .Select(bot => (Bot: bot, Palier: SonsInstallesService.Rangs.Reverse().FirstOrDefault(p => DiscordAuthService.ADroitAuPalier(auth.ListeBrute, bot, p))))
             .Where(d => d.Palier != null).ToList();
         if (droits.Count == 0)
         {

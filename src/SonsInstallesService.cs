@@ -12,8 +12,8 @@ namespace BraroNo;
 /// </summary>
 public static class SonsInstallesService
 {
-    private static readonly string[] Bots = { "JEANBOT", "SYNTHIA", "VIRGIL" };
-    private static readonly string[] Rangs = { "DEMO", "LITE", "STANDARD", "PREMIUM" };
+    internal static readonly string[] Bots = { "JEANBOT", "SYNTHIA", "VIRGIL" };
+    internal static readonly string[] Rangs = { "DEMO", "LITE", "STANDARD", "PREMIUM" };
 
     /// <summary>
     /// Looked up with an indexer in Detecter, so every entry of Bots must have a name here or
