@@ -38,35 +38,20 @@ public static class ResolutionMobiGlassService
         }
 
         var valeurs = new Dictionary<string, int> { ["MobiGlasLargeur"] = largeur, ["MobiGlasHauteur"] = hauteur };
-        var modifies = 0;
-        if (Directory.Exists(dossier))
+        var modifies = SynchroTouchesService.AjusterProfils(dossier, profil =>
         {
-            foreach (var fichier in Directory.GetFiles(dossier, "*.vap"))
+            var changees = 0;
+            foreach (var action in profil.Descendants("CommandAction"))
             {
-                try
-                {
-                    var profil = SynchroTouchesService.ChargerProfil(fichier);
-                    if (profil == null) continue;
-                    var change = false;
-                    foreach (var action in profil.Descendants("CommandAction"))
-                    {
-                        if ((string?)action.Element("ActionType") != "IntSet"
-                            || !valeurs.TryGetValue((string?)action.Element("ConditionSetName") ?? "", out var valeur)) continue;
-                        var x = action.Element("X");
-                        if (x == null || x.Value == valeur.ToString()) continue;
-                        x.Value = valeur.ToString();
-                        change = true;
-                    }
-                    if (!change) continue;
-                    SynchroTouchesService.EnregistrerProfil(profil, fichier);
-                    modifies++;
-                }
-                catch (Exception ex)
-                {
-                    JournalService.Ecrire($"Résolution mobiGlas : {Path.GetFileName(fichier)} non adapté — {ex.Message}");
-                }
+                if ((string?)action.Element("ActionType") != "IntSet"
+                    || !valeurs.TryGetValue((string?)action.Element("ConditionSetName") ?? "", out var valeur)) continue;
+                var x = action.Element("X");
+                if (x == null || x.Value == valeur.ToString()) continue;
+                x.Value = valeur.ToString();
+                changees++;
             }
-        }
+            return changees;
+        }).Values.Count(n => n > 0);
         JournalService.Ecrire($"Résolution mobiGlas : {largeur}×{hauteur}, {modifies} profil(s) adapté(s) dans {dossier}.");
         return modifies;
     }

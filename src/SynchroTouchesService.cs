@@ -74,55 +74,66 @@ public static class SynchroTouchesService
             if (Cle(avant) != Cle(apres)) remplacements.TryAdd(Cle(avant), apres);
         }
 
-        var resultats = new Dictionary<string, ResultatProfil>();
-        if (!Directory.Exists(dossierProfils)) return resultats;
-        foreach (var fichier in Directory.GetFiles(dossierProfils, "*.vap"))
-        {
-            var profil = ChargerProfil(fichier);
-            resultats[fichier] = new ResultatProfil(profil == null || remplacements.Count == 0 ? 0 : SynchroniserProfil(profil, fichier, remplacements));
-        }
-        return resultats;
+        return AjusterProfils(dossierProfils, profil => Synchroniser(profil, remplacements))
+            .ToDictionary(r => r.Key, r => new ResultatProfil(r.Value));
     }
 
     /// <summary>
     /// Une passe sur les actions clavier du profil : chacune est cherchée par les codes qu'elle avait
-    /// en entrée. Renvoie le nombre de commandes changées ; le profil n'est réécrit que s'il y en a.
+    /// en entrée. Renvoie le nombre de commandes changées.
     /// </summary>
-    private static int SynchroniserProfil(XDocument profil, string fichier, Dictionary<string, List<ushort>> remplacements)
+    private static int Synchroniser(XDocument profil, Dictionary<string, List<ushort>> remplacements)
     {
-        try
+        var modifiees = 0;
+        foreach (var commande in profil.Root!.Elements("Commands").Elements("Command"))
         {
-            var modifiees = 0;
-            foreach (var commande in profil.Root!.Elements("Commands").Elements("Command"))
+            var changee = false;
+            foreach (var action in commande.Elements("ActionSequence").Elements("CommandAction"))
             {
-                var changee = false;
-                foreach (var action in commande.Elements("ActionSequence").Elements("CommandAction"))
-                {
-                    var touches = action.Element("KeyCodes");
-                    if (touches == null || !ActionsClavier.Contains((string?)action.Element("ActionType"))) continue;
-                    var codes = touches.Elements("unsignedShort").Select(e => (ushort)(int)e).ToList();
-                    if (!remplacements.TryGetValue(Cle(codes), out var nouveaux)) continue;
-                    touches.ReplaceNodes(nouveaux.Select(c => new XElement("unsignedShort", c)));
-                    changee = true;
-                }
-                if (changee) modifiees++;
+                var touches = action.Element("KeyCodes");
+                if (touches == null || !ActionsClavier.Contains((string?)action.Element("ActionType"))) continue;
+                var codes = touches.Elements("unsignedShort").Select(e => (ushort)(int)e).ToList();
+                if (!remplacements.TryGetValue(Cle(codes), out var nouveaux)) continue;
+                touches.ReplaceNodes(nouveaux.Select(c => new XElement("unsignedShort", c)));
+                changee = true;
             }
-            if (modifiees > 0) EnregistrerProfil(profil, fichier);
-            return modifiees;
+            if (changee) modifiees++;
         }
-        catch (Exception ex)
+        return modifiees;
+    }
+
+    /// <summary>
+    /// Passe <paramref name="ajuster"/> sur chaque profil XML (*.vap) du dossier ; un profil n'est
+    /// réécrit que si <paramref name="ajuster"/> y a changé quelque chose (nombre &gt; 0). Un profil
+    /// compressé, illisible ou qui résiste compte 0 et reste tel quel ; il n'arrête jamais les autres.
+    /// </summary>
+    internal static Dictionary<string, int> AjusterProfils(string dossier, Func<XDocument, int> ajuster)
+    {
+        var resultats = new Dictionary<string, int>();
+        if (!Directory.Exists(dossier)) return resultats;
+        foreach (var fichier in Directory.GetFiles(dossier, "*.vap"))
         {
-            // un profil qui résiste est laissé tel quel, les autres continuent
-            JournalService.Ecrire($"Profil {Path.GetFileName(fichier)} : non synchronisé — {ex.Message}");
-            return 0;
+            resultats[fichier] = 0;
+            if (ChargerProfil(fichier) is not { } profil) continue;
+            try
+            {
+                var changements = ajuster(profil);
+                if (changements > 0) EnregistrerProfil(profil, fichier);
+                resultats[fichier] = changements;
+            }
+            catch (Exception ex)
+            {
+                JournalService.Ecrire($"Profil {Path.GetFileName(fichier)} : laissé tel quel — {ex.Message}");
+            }
         }
+        return resultats;
     }
 
     /// <summary>
     /// Un profil VoiceAttack en XML (racine &lt;Profile&gt;), ou <c>null</c> s'il est compressé,
     /// illisible ou d'une autre forme — journalisé, jamais bloquant.
     /// </summary>
-    internal static XDocument? ChargerProfil(string chemin)
+    private static XDocument? ChargerProfil(string chemin)
     {
         try
         {
@@ -138,7 +149,7 @@ public static class SynchroTouchesService
     }
 
     /// <summary>Réécrit le profil en gardant sa déclaration XML et son encodage (UTF-16 chez VoiceAttack).</summary>
-    internal static void EnregistrerProfil(XDocument profil, string chemin)
+    private static void EnregistrerProfil(XDocument profil, string chemin)
     {
         var encodage = profil.Declaration?.Encoding is { Length: > 0 } nom ? Encoding.GetEncoding(nom) : new UTF8Encoding(false);
         using var ecrivain = XmlWriter.Create(chemin, new XmlWriterSettings
