@@ -26,11 +26,11 @@ public static class DiscordAuthService
     public const string InvitationDiscord = "https://discord.gg/invitation-exemple";
 
     /// <summary>
-    /// Identifiant de session pour le sondage — <c>ddHHmmss-N</c>, N tiré au hasard entre 0 et 99999.
-    /// Le préfixe horaire et le segment aléatoire évitent la collision avec une autre instance.
+    /// Identifiant de session pour le sondage — <c>ddHHmmss-N</c>, N fait de 16 octets tirés au hasard
+    /// (en hexadécimal), que personne ne peut deviner pour lire la session d'un autre.
     /// </summary>
     public static string GenererSessionId()
-        => DateTime.Now.ToString("ddHHmmss") + "-" + RandomNumberGenerator.GetInt32(100000).ToString();
+        => DateTime.Now.ToString("ddHHmmss") + "-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 
     /// <summary>URL d'ouverture du navigateur : <c>{domaine}/auth.php?action=login&amp;setup_session={sessionId}</c>.</summary>
     public static string UrlConnexion(string domaine, string sessionId)

@@ -108,7 +108,8 @@ public static class DownloadService
                 if (ex.StatusCode is { } s && (statutRetenu is null || s == HttpStatusCode.Forbidden))
                     statutRetenu = s; // un 403 prime sur le statut déjà retenu
             }
-            catch (Exception ex) { dernierProbleme = ex; }
+            // A cancellation by the caller goes out as it is, without trying the backup domain.
+            catch (Exception ex) when (!ct.IsCancellationRequested) { dernierProbleme = ex; }
         }
 
         // Aucune reprise : un zip partiel ne vaudrait rien, on nettoie.

@@ -146,17 +146,25 @@ public static class InstallationElevee
             }
             if (bons.Any(r => r.Erreur is null))
             {
-                if (!OptionsLigneDeCommande.ModeDemo)  // --demo : aucun câblage (tests)
-                    PluginRangService.Installer(dossierApp);
-                SynchroApresInstallation.Bilan bilan =
-                    SynchroApresInstallation.Executer(dossierApp);
-                // Same rule as the elevated path: totals go on the last entry so the caller sums
-                // them only once.
-                bons[^1] = bons[^1] with
+                try
                 {
-                    CommandesSynchronisees = bilan.Commandes,
-                    ProfilsSynchronises = bilan.Profils
-                };
+                    if (!OptionsLigneDeCommande.ModeDemo)  // --demo : aucun câblage (tests)
+                        PluginRangService.Installer(dossierApp);
+                    SynchroApresInstallation.Bilan bilan =
+                        SynchroApresInstallation.Executer(dossierApp);
+                    // Same rule as the elevated path: totals go on the last entry so the caller sums
+                    // them only once.
+                    bons[^1] = bons[^1] with
+                    {
+                        CommandesSynchronisees = bilan.Commandes,
+                        ProfilsSynchronises = bilan.Profils
+                    };
+                }
+                catch (Exception ex)
+                {
+                    // As on the elevated path, the per-macro results are kept and one entry is added.
+                    bons.Add(new Resultat(0, 0, null, false, "installation : " + Motif(ex)));
+                }
             }
             return bons;
         }

@@ -50,7 +50,7 @@ public static class ProfilJeuService
     /// peut poser sont controlees contre cette liste.
     /// </summary>
     private static readonly HashSet<string> NomsDuJeu = new((
-        "0 1 2 3 4 5 6 7 9 a b backspace c comma d down e end enter equals escape f f1 f10 f11 " +
+        "0 1 2 3 4 5 6 7 8 9 a b backspace c comma d down e end enter equals escape f f1 f10 f11 " +
         "f12 f2 f3 f4 f5 f6 f7 f8 f9 g h home i j k l lalt lbracket lctrl left lshift m minus n " +
         "np_0 np_1 np_2 np_3 np_4 np_5 np_6 np_7 np_8 np_9 np_add np_divide np_multiply " +
         "np_period np_subtract o p pause pgdn pgup q r ralt rbracket rctrl right rshift s slash " +
@@ -362,9 +362,9 @@ public static class ProfilJeuService
             if (m.Success) gardes.Add((m.Groups[1].Value, m.Groups[2].Value));
         }
         // This matches an options element that is either self-closing or has content. Singleline
-        // lets the content span several lines, and the trailing newline is removed with it, so no
-        // blank line is left. An element without type or instance is always kept.
-        return Regex.Replace(corps, @"[ \t]*<options\b[^>]*/>[ \t]*\n|[ \t]*<options\b[^>]*>.*?</options>[ \t]*\n",
+        // lets the content span several lines, and the trailing newline (LF or CRLF) is removed with
+        // it, so no blank line is left. An element without type or instance is always kept.
+        return Regex.Replace(corps, @"[ \t]*<options\b[^>]*/>[ \t]*\r?\n|[ \t]*<options\b[^>]*>.*?</options>[ \t]*\r?\n",
             m => {
                 var type = Regex.Match(m.Value, @"type=""([^""]*)""");
                 var inst = Regex.Match(m.Value, @"instance=""([^""]*)""");
@@ -453,7 +453,8 @@ public static class ProfilJeuService
         {
             if (retenues.ContainsKey(action)) continue;       // deja sur une croix
 
-            if (!prises.Contains(Ranger(repere))) { retenues[action] = repere; continue; }      // touche prevue libre
+            // The planned key must also not have been given already to an earlier action as its fallback.
+            if (!prises.Contains(Ranger(repere)) && !retenues.ContainsValue(repere)) { retenues[action] = repere; continue; }      // touche prevue libre
 
             // Repli : la premiere touche de reserve encore libre.
             var libre = Reserve.FirstOrDefault(s => !prises.Contains(Ranger(s)) && !retenues.ContainsValue(s));

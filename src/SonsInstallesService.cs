@@ -114,9 +114,9 @@ public static class SonsInstallesService
             RetirerSiVide(parRang);
         }
 
-        // In the BOT/RANG layout only the requested rank is removed; other ranks under BOT/ stay
-        // on disk.
-        retires += Supprimer(Path.Combine(dossierSons, bot, rang));
+        // In the BOT/RANG layout every rank of this bot is removed as well.
+        foreach (var autre in Rangs)
+            retires += Supprimer(Path.Combine(dossierSons, bot, autre));
         return retires;
     }
 

@@ -25,6 +25,9 @@ public class ConnexionTests
             Assert.Null(sondage.Resultat);
             Assert.NotEmpty(sondage.Diagnostic);
         }
+
+        // Des connexions lancées dans la même seconde n'ont jamais la même session.
+        Assert.Equal(2000, Enumerable.Range(0, 2000).Select(_ => DiscordAuthService.GenererSessionId()).Distinct().Count());
     }
 
     [Fact]

@@ -95,9 +95,9 @@ public class InstallationTests
         }
 
         Assert.Equal(0, SonsInstallesService.NettoyerAvantInstallation(temp.Chemin, "INCONNU", "PREMIUM"));
-        Assert.Equal(3, SonsInstallesService.NettoyerAvantInstallation(temp.Chemin, "JEANBOT", "PREMIUM"));
+        Assert.Equal(4, SonsInstallesService.NettoyerAvantInstallation(temp.Chemin, "JEANBOT", "PREMIUM"));
 
-        Assert.Equal(["DEMO/SYNTHIA", "JEANBOT/LITE"], Directory.GetFiles(temp.Chemin, "*.wav", SearchOption.AllDirectories)
+        Assert.Equal(["DEMO/SYNTHIA"], Directory.GetFiles(temp.Chemin, "*.wav", SearchOption.AllDirectories)
             .Select(f => Path.GetRelativePath(temp.Chemin, Path.GetDirectoryName(f)!)).Order());
         Assert.False(Directory.Exists(temp["PREMIUM"]));
     }

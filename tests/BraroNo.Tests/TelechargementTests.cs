@@ -43,6 +43,10 @@ public class TelechargementTests
         var mort = "http://127.0.0.1:" + ServeurHttp.PortLibre();
         var injoignable = await Assert.ThrowsAsync<EchecTelechargement>(() => Telecharger(mort, mort, temp.Chemin));
         Assert.Equal(RaisonEchec.Injoignable, injoignable.Raison);
+
+        // Le pilote annule : c'est une annulation, pas un serveur injoignable.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DownloadService.TelechargerPack(
+            absent.Url, absent.Url, "JEANBOT", "PREMIUM", temp.Chemin, new Releve(), new CancellationToken(true)));
         Assert.Empty(Directory.GetFiles(temp.Chemin));
     }
 }

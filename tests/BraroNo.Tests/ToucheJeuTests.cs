@@ -21,7 +21,13 @@ public class ToucheJeuTests
     [Fact]
     public void Une_disposition_exportee_garde_les_touches_du_pilote()
     {
-        var export = JeuFigure.Xml(("spaceship_movement::v_strafe_forward", "kb1_up"), (Portes, "kb1_o"));
+        // La touche prévue de la fermeture des portes et les premières de réserve sont prises : son
+        // repli est la touche prévue du limiteur, qui ne doit pas la recevoir aussi.
+        var prises = new[] { "ralt+np_subtract", "ralt+np_7", "ralt+np_9", "ralt+np_1", "ralt+np_3", "ralt+np_0" }
+            .Select((t, i) => ($"seat_general::v_essai_{i}", "kb1_" + t));
+        var export = JeuFigure.Xml([("spaceship_movement::v_strafe_forward", "kb1_up"), (Portes, "kb1_o"), .. prises])
+            // le jeu écrit en CRLF : les options d'un appareil non déclaré s'en vont quand même
+            .Replace("profileName=\"default\">\r\n", "profileName=\"default\">\r\n  <options type=\"joystick\" instance=\"2\"/>\r\n");
 
         var (xml, bilan) = ProfilJeuService.Fabriquer(export);
 
@@ -31,6 +37,8 @@ public class ToucheJeuTests
         Assert.Matches("<action name=\"v_open_all_doors\">\\s*<rebind input=\"kb1_o\"/>\\s*</action>", xml);
         Assert.Matches("<action name=\"v_shield_raise_level_forward\">\\s*<rebind input=\"kb1_ralt\\+up\"/>", xml);
         Assert.Empty(bilan.Heurts);
+        Assert.Equal(bilan.Posees.Count, bilan.Posees.Select(p => p.Touche).Distinct().Count());
+        Assert.DoesNotContain("joystick", xml);
     }
 
     [Fact]
