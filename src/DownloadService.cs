@@ -4,9 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
