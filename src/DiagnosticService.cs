@@ -387,9 +387,9 @@ public static class DiagnosticService
 
         try
         {
-            string exe = new[] { "VoiceAttack.exe", "VoiceAttack64.exe" }
+            string? exe = new[] { "VoiceAttack.exe", "VoiceAttack64.exe" }
                 .Select(nom => Path.Combine(chemin, nom))
-                .FirstOrDefault(File.Exists)!;
+                .FirstOrDefault(File.Exists);
             if (exe != null)
             {
                 System.Diagnostics.FileVersionInfo infos =
@@ -433,7 +433,7 @@ public static class DiagnosticService
         {
             // Only the leading digits of the version count. For example "2.1.5" gives 2. A zero or
             // missing version falls back to the digits in the folder name.
-            string chiffres = new string(version!.TrimStart().TakeWhile(char.IsDigit).ToArray());
+            string chiffres = new string(version.TrimStart().TakeWhile(char.IsDigit).ToArray());
             if (int.TryParse(chiffres, out int n) && n > 0)
             {
                 return n;
@@ -471,7 +471,7 @@ public static class DiagnosticService
     /// <summary>VRAI si le dossier contient une installation VoiceAttack.</summary>
     public static bool EstDossierVoiceAttack(string? chemin)
     {
-        return !string.IsNullOrWhiteSpace(chemin) && DossierValide(chemin!);
+        return !string.IsNullOrWhiteSpace(chemin) && DossierValide(chemin);
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ public static class DownloadService
         if (!chemin.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) return; // pas une archive
         try
         {
-            using var zip = System.IO.Compression.ZipFile.OpenRead(chemin);
+            using var zip = ZipFile.OpenRead(chemin);
             // Reading the entry count forces the central directory to be parsed, which is where a
             // truncated zip shows up.
             _ = zip.Entries.Count;

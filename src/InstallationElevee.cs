@@ -91,8 +91,7 @@ public static class InstallationElevee
                     PluginRangService.Installer(travail.DossierApp);
                 SynchroApresInstallation.Bilan bilan =
                     SynchroApresInstallation.Executer(travail.DossierApp);
-                Resultat dernier = resultats[^1];
-                resultats[^1] = dernier with
+                resultats[^1] = resultats[^1] with
                 {
                     CommandesSynchronisees = bilan.Commandes,
                     ProfilsSynchronises = bilan.Profils

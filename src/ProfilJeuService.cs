@@ -225,8 +225,7 @@ public static class ProfilJeuService
         // Lines are joined with LF, then every CRLF is folded to LF before LF becomes CRLF.
         // Without the first Replace, CRLF already inside the body would become CR CR LF.
         var xml = string.Join("\n", lignes).Replace("\r\n", "\n").Replace("\n", "\r\n");
-        var bilan    = new Bilan(injectees.Posees, injectees.Respectees, heurts, replis, sansSolution);
-        return (xml, bilan);
+        return (xml, new Bilan(injectees.Posees, injectees.Respectees, heurts, replis, sansSolution));
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ public static class SynchroTouchesService
             ["lbracket"] = 0xDB, ["rbracket"] = 0xDD, ["pause"] = 0x13,
             ["lshift"] = 0xA0, ["rshift"] = 0xA1, ["lctrl"] = 0xA2, ["rctrl"] = 0xA3, ["lalt"] = 0xA4, ["ralt"] = 0xA5,
         };
-        for (var c = 'a'; c <= 'z'; c++) codes[c.ToString()] = (ushort)char.ToUpperInvariant(c);
+        for (var c = 'a'; c <= 'z'; c++) codes[c.ToString()] = char.ToUpperInvariant(c);
         for (var i = 0; i <= 9; i++)
         {
             codes[i.ToString()] = (ushort)('0' + i);
