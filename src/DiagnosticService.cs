@@ -123,12 +123,12 @@ public static class DiagnosticService
         // below. Callers therefore always get at least two names to try.
         try
         {
-            using RegistryKey? accroche = Registry.CurrentUser.OpenSubKey("Software\\VoiceAttack.com");
-            if (accroche != null)
+            using RegistryKey? cleVoiceAttack = Registry.CurrentUser.OpenSubKey("Software\\VoiceAttack.com");
+            if (cleVoiceAttack != null)
             {
                 // Only subkeys whose names start with "VoiceAttack" are kept, highest major number
                 // first. That way the newest version's LastRun is read first.
-                List<string> versions = accroche.GetSubKeyNames()
+                List<string> versions = cleVoiceAttack.GetSubKeyNames()
                     .Where(n => n.StartsWith("VoiceAttack", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(NumeroMajeur)
                     .ToList();
@@ -841,22 +841,22 @@ public static class DiagnosticService
         {
             try
             {
-                System.Diagnostics.Process[] en_cours =
+                System.Diagnostics.Process[] enCours =
                     System.Diagnostics.Process.GetProcessesByName(nom);
                 try
                 {
-                    if (en_cours.Length > 0)
+                    if (enCours.Length > 0)
                     {
                         // The first name with a running process ends the search, and the detail
                         // reports how many processes were found.
-                        return new EtatVoiceAttack(true, "processus " + nom + ".exe en cours (" + en_cours.Length + ")");
+                        return new EtatVoiceAttack(true, "processus " + nom + ".exe en cours (" + enCours.Length + ")");
                     }
                 }
                 finally
                 {
                     // Every Process object returned is disposed of, including when a match is
                     // found and the method returns.
-                    foreach (System.Diagnostics.Process p in en_cours) { p.Dispose(); }
+                    foreach (System.Diagnostics.Process p in enCours) { p.Dispose(); }
                 }
             }
             catch

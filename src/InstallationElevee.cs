@@ -73,10 +73,10 @@ public static class InstallationElevee
                 // deployed.
                 try
                 {
-                    ExtractionService.ResultatExtraction x = ExtractionService.Deployer(
+                    ExtractionService.ResultatExtraction extraction = ExtractionService.Deployer(
                         t.Zip, travail.DossierApp, t.DossierBureau, travail.DossierSons);
-                    resultats.Add(new Resultat(x.FichiersSons, x.FichiersProfils,
-                        x.DossierBureau, x.SauvegardePreservee, null));
+                    resultats.Add(new Resultat(extraction.FichiersSons, extraction.FichiersProfils,
+                        extraction.DossierBureau, extraction.SauvegardePreservee, null));
                 }
                 catch (Exception ex)
                 {
@@ -133,10 +133,10 @@ public static class InstallationElevee
             {
                 try
                 {
-                    ExtractionService.ResultatExtraction x = ExtractionService.Deployer(
+                    ExtractionService.ResultatExtraction extraction = ExtractionService.Deployer(
                         t.Zip, dossierApp, t.DossierBureau, dossierSons);
-                    bons.Add(new Resultat(x.FichiersSons, x.FichiersProfils,
-                        x.DossierBureau, x.SauvegardePreservee, null));
+                    bons.Add(new Resultat(extraction.FichiersSons, extraction.FichiersProfils,
+                        extraction.DossierBureau, extraction.SauvegardePreservee, null));
                 }
                 catch (Exception ex)
                 {

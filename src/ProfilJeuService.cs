@@ -310,14 +310,14 @@ public static class ProfilJeuService
     /// <summary>Categories du profil, d'apres la table des actionmaps livree avec le HUB.</summary>
     private static List<string> Categories(string corps)
     {
-        var gestion = Path.Combine(AppContext.BaseDirectory, "Assets", "hub", "categories_actionmaps.json");
+        var cheminTable = Path.Combine(AppContext.BaseDirectory, "Assets", "hub", "categories_actionmaps.json");
         // If the table is missing or unreadable, an empty categories element is written instead of
         // failing.
-        if (!File.Exists(gestion)) return new List<string> { "  <categories />" };
+        if (!File.Exists(cheminTable)) return new List<string> { "  <categories />" };
         Dictionary<string, string> correspondance;
         try
         {
-            using var doc = JsonDocument.Parse(File.ReadAllText(gestion));
+            using var doc = JsonDocument.Parse(File.ReadAllText(cheminTable));
             correspondance = doc.RootElement.GetProperty("categories")
                 .EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetString() ?? "");
         }
@@ -439,13 +439,13 @@ public static class ProfilJeuService
         var sansSolution = new List<string>();
 
         // Les boucliers prennent la premiere croix entierement libre.
-        var d = Croix.FirstOrDefault(c => !c.Any(t => prises.Contains(Ranger(t))));
-        if (d != null)
+        var croix = Croix.FirstOrDefault(c => !c.Any(t => prises.Contains(Ranger(t))));
+        if (croix != null)
         {
             for (var i = 0; i < Boucliers.Length; i++)
-                retenues[Boucliers[i]] = d[i];             // avant, arriere, gauche, droite, remise a zero
+                retenues[Boucliers[i]] = croix[i];         // avant, arriere, gauche, droite, remise a zero
             // A fallback is reported only when the first cross could not be used.
-            if (d != Croix[0]) replis.Add(("la croix des 5 boucliers", string.Join(" ", Croix[0]), string.Join(" ", d)));
+            if (croix != Croix[0]) replis.Add(("la croix des 5 boucliers", string.Join(" ", Croix[0]), string.Join(" ", croix)));
         }
 
         foreach (var (action, repere) in Touches)
