@@ -97,7 +97,7 @@ public static class ExtractionService
             // Seul le paquet Team-Altatia-Bot (ou le mode démo) place aussi ses
             // profils *.vap sur le Bureau.
             if (OptionsLigneDeCommande.ModeDemo
-                || string.Equals(Path.GetFileName(cheminZip), "Team-Altatia-Bot.zip",
+                || string.Equals(Path.GetFileName(cheminZip), DownloadService.NomProfilUnique,
                        StringComparison.OrdinalIgnoreCase))
             {
                 // These .vap files are copied to both the Profiles folder and the Desktop. Only

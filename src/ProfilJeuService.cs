@@ -211,7 +211,7 @@ public static class ProfilJeuService
                      $"rebindVersion=\"{attributs.GetValueOrDefault("rebindVersion", "2")}\" " +
                      $"profileName=\"{NomProfil}\">";
 
-        var lignes = new List<string> { entete, " <CustomisationUIHeader label=\"Team RalteNia\" description=\"\" image=\"\">", "  <devices>" };
+        var lignes = new List<string> { entete, $" <CustomisationUIHeader label=\"{NomProfil}\" description=\"\" image=\"\">", "  <devices>" };
         lignes.AddRange(appareils);
         lignes.Add("  </devices>");
         lignes.AddRange(Categories(corps));
