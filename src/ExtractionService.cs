@@ -17,7 +17,7 @@ public static class ExtractionService
 
     /// <param name="dossierSons">
     /// Bibliothèque de sons partagée du HUB. Sans valeur, les sons vont dans
-    /// le dossier Sounds du framework courant.
+    /// le dossier Sounds de VoiceAttack.
     /// </param>
     public static ResultatExtraction Deployer(string cheminZip, string dossierApp,
         string dossierBureauCible, string? dossierSons = null)
@@ -55,7 +55,7 @@ public static class ExtractionService
                 : temp;
 
             // 1. Sons : vers la bibliothèque partagée, sinon vers le dossier
-            //    Sounds du framework. Les sons déjà installés du même paquet
+            //    Sounds de VoiceAttack. Les sons déjà installés du même paquet
             //    sont nettoyés avant la copie.
             int nbSons = 0;
             string sons = Path.Combine(source, "Sounds");

@@ -4,7 +4,7 @@ using System.IO;
 namespace BraroNo;
 
 /// <summary>
-/// Dépose le plugin « Contrôle du rang » du HUB dans le dossier Apps du Kernel : les fichiers de la
+/// Dépose le plugin « Contrôle du rang » du HUB dans le dossier Apps de VoiceAttack : les fichiers de la
 /// publication sont copiés dans un dossier propre au plugin.
 /// </summary>
 public static class PluginRangService
